@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -57,7 +58,7 @@ namespace Server_CreatureRespawn.Tests
                 host.Load();
                 host.Frames(60);
                 ZNet.instance.m_isServer = true;
-                ZoneSystem.instance.m_locationInstances = new System.Collections.Generic.Dictionary<Vector2s, ZoneSystem.LocationInstance>();
+                ZoneSystem.instance.m_locationInstances = new Dictionary<Vector2s, ZoneSystem.LocationInstance>();
                 host.Frames(60);
                 Assert.DoesNotContain("Watching", host.Output);
                 Assert.True(Host.Exists(spawner));
@@ -169,7 +170,7 @@ namespace Server_CreatureRespawn.Tests
                 host.Frames(Host.FirstPass);
                 Assert.Contains("Scan error, pausing for 60 seconds", host.Output);
 
-                ZNet.instance.m_peers = new System.Collections.Generic.List<ZNetPeer>();
+                ZNet.instance.m_peers = new List<ZNetPeer>();
                 host.Frames(59);
                 Assert.True(Host.Exists(spawner));
                 host.Frames(1);
