@@ -70,8 +70,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             ConfigEntry<T> entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
-            if (_fileValues.TryGetValue(section + "\n" + key, out string raw))
-                entry.SetSerializedValue(raw);
+            ApplyFileValue(entry);
             _entries.Add(entry);
             Save();
             return entry;
@@ -82,10 +81,14 @@ namespace BepInEx.Configuration
         {
             _fileValues = ReadFile();
             foreach (ConfigEntryBase entry in _entries)
-            {
-                if (_fileValues.TryGetValue(entry.Section + "\n" + entry.Key, out string raw))
-                    entry.SetSerializedValue(raw);
-            }
+                ApplyFileValue(entry);
+        }
+
+        // An entry the file does not mention keeps its current value.
+        private void ApplyFileValue(ConfigEntryBase entry)
+        {
+            if (_fileValues.TryGetValue(entry.Section + "\n" + entry.Key, out string raw))
+                entry.SetSerializedValue(raw);
         }
 
         // Values are keyed by section and key; comments and lines without '=' are skipped.

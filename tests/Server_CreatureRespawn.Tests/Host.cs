@@ -23,11 +23,11 @@ namespace Server_CreatureRespawn.Tests
         public const int Interval = 120;
         public static readonly int DeadSinceKey = "Server_CreatureRespawn_DeadSince".GetStableHashCode();
 
-        public readonly StringWriter Log = new StringWriter();
         public readonly string ConfigFile;
         public readonly CreatureSpawner Draugr;
         private readonly string _configDir = Path.Combine(Path.GetTempPath(), "creature-respawn-tests", Guid.NewGuid().ToString("N"));
         private readonly TextWriter _console = Console.Out;
+        private readonly StringWriter _log = new StringWriter();
         private GameObject _manager;
 
         public Host(string config = null)
@@ -38,7 +38,7 @@ namespace Server_CreatureRespawn.Tests
                 File.WriteAllText(ConfigFile, config);
             Paths.ConfigPath = _configDir;
             Time.realtimeSinceStartup = 0f;
-            Console.SetOut(Log);
+            Console.SetOut(_log);
 
             ZNet.instance = new ZNet { m_isServer = true };
             ZDOMan.instance = new ZDOMan();
@@ -53,7 +53,7 @@ namespace Server_CreatureRespawn.Tests
             workbench.AddComponent<SphereCollider>().radius = 20f;
         }
 
-        public string Output { get { return Log.ToString(); } }
+        public string Output { get { return _log.ToString(); } }
 
         public static ZDO Zdo(string prefab, Vector3 position)
         {
