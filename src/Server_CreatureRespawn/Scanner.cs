@@ -241,7 +241,7 @@ namespace Server_CreatureRespawn
 
                 // a player base piece is recognised by carrying a player-base effect area;
                 // the largest such area's radius is what it covers
-                float smallest = 0f;
+                float largest = 0f;
                 foreach (EffectArea ea in prefab.GetComponentsInChildren<EffectArea>(true))
                 {
                     if ((ea.m_type & EffectArea.Type.PlayerBase) == 0)
@@ -255,10 +255,10 @@ namespace Server_CreatureRespawn
                         // of 10 at a scale of 1.5 covers 15 m.
                         radius = col.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
                     }
-                    smallest = Mathf.Max(smallest, radius);
+                    largest = Mathf.Max(largest, radius);
                 }
-                if (smallest > 0f)
-                    _baseAreas[e.Key] = smallest;
+                if (largest > 0f)
+                    _baseAreas[e.Key] = largest;
             }
         }
 
