@@ -16,13 +16,13 @@ namespace Server_CreatureRespawn
         /// </summary>
         private const float InteriorHeight = 3000f; // dungeons and mine caves are generated 3000 m above their surroundings
 
-        private readonly Settings _s;
+        private readonly Settings _settings;
 
         private bool _ready;
         private bool _broken;
 
         private List<LocEntry> _queue;
-        private int _qi;
+        private int _queueIndex;
         private float _nextCycle;
         private long _now;
         private int _cycleLocations;
@@ -86,7 +86,7 @@ namespace Server_CreatureRespawn
 
         public Scanner(Settings settings)
         {
-            _s = settings;
+            _settings = settings;
         }
 
         public void Tick()
@@ -104,7 +104,7 @@ namespace Server_CreatureRespawn
                 return;
             }
 
-            if (!_s.Enabled.Value)
+            if (!_settings.Enabled.Value)
                 return;
 
             float now = Time.realtimeSinceStartup;
@@ -117,18 +117,18 @@ namespace Server_CreatureRespawn
 
             Stopwatch sw = Stopwatch.StartNew();
             const double budgetMs = 4.0;
-            int perFrame = Math.Max(1, _s.LocationsPerFrame.Value);
+            int perFrame = Math.Max(1, _settings.LocationsPerFrame.Value);
             int processed = 0;
             // At least one location is processed per frame. After that, work stops at
             // LocationsPerFrame or after about 4 ms, whichever comes first.
-            while (_qi < _queue.Count && processed < perFrame && sw.Elapsed.TotalMilliseconds < budgetMs)
+            while (_queueIndex < _queue.Count && processed < perFrame && sw.Elapsed.TotalMilliseconds < budgetMs)
             {
-                ProcessLocation(_queue[_qi++]);
+                ProcessLocation(_queue[_queueIndex++]);
                 processed++;
             }
 
             // An empty queue ends the cycle on the same frame it started.
-            if (_qi >= _queue.Count)
+            if (_queueIndex >= _queue.Count)
                 EndCycle(now);
         }
 
@@ -264,10 +264,10 @@ namespace Server_CreatureRespawn
 
         private void StartCycle()
         {
-            _s.Parse();
+            _settings.Parse();
             _now = DateTime.UtcNow.Ticks;
             _queue = new List<LocEntry>();
-            _qi = 0;
+            _queueIndex = 0;
             _cycleLocations = 0;
             _cycleResets = 0;
             _cycleRepairs = 0;
@@ -287,7 +287,7 @@ namespace Server_CreatureRespawn
 
                 RefEntry re = GetRef(name);
                 re.Placed++;
-                if (_s.ExcludedLocationSet.Contains(name))
+                if (_settings.ExcludedLocationSet.Contains(name))
                 {
                     re.Excluded = true;
                     continue;
@@ -306,8 +306,8 @@ namespace Server_CreatureRespawn
         {
             _queue = null;
             // Intervals shorter than 10 s are raised to 10.
-            _nextCycle = now + Math.Max(10, _s.ScanIntervalSeconds.Value);
-            if (_s.LogResets.Value && (_cycleResets > 0 || _cycleRepairs > 0))
+            _nextCycle = now + Math.Max(10, _settings.ScanIntervalSeconds.Value);
+            if (_settings.LogResets.Value && (_cycleResets > 0 || _cycleRepairs > 0))
                 Plugin.Log.LogInfo("Pass done: " + _cycleResets + " spawner(s) reset, " + _cycleRepairs
                     + " stuck spawner(s) repaired, in " + _cycleLocations + " location(s).");
 
@@ -324,7 +324,7 @@ namespace Server_CreatureRespawn
                     _stuckPasses.Remove(id);
             }
 
-            if (_s.WriteReferenceFile.Value)
+            if (_settings.WriteReferenceFile.Value)
                 WriteReference();
         }
 
@@ -426,7 +426,7 @@ namespace Server_CreatureRespawn
                 _cycleLocations++;
                 _cycleResets += resets;
                 _cycleRepairs += repairs;
-                if (_s.LogResets.Value)
+                if (_settings.LogResets.Value)
                     Plugin.Log.LogInfo(loc.Name + " at (" + loc.Pos.x.ToString("0") + ", " + loc.Pos.z.ToString("0") + "): "
                         + (resets > 0 ? resets + " spawner(s) reset" : "") + (resets > 0 && repairs > 0 ? ", " : "")
                         + (repairs > 0 ? repairs + " stuck spawner(s) repaired" : "") + ".");
@@ -474,14 +474,14 @@ namespace Server_CreatureRespawn
             }
             // Both values are DateTime ticks of 100 ns. A cooldown of 600 s is 6,000,000,000
             // ticks.
-            if (_now - t < _s.CooldownTicks(loc.Name))
+            if (_now - t < _settings.CooldownTicks(loc.Name))
                 return SpawnerAction.None;
 
             // These gates come after the timer bookkeeping, so a blocked reset is retried on every
             // pass once the cooldown is over.
             if (playersNear)
                 return SpawnerAction.None; // no respawn while someone is standing there
-            if (_s.BlockInPlayerBase.Value && InsidePlayerBase(zdo.GetPosition()))
+            if (_settings.BlockInPlayerBase.Value && InsidePlayerBase(zdo.GetPosition()))
                 return SpawnerAction.None;
             if (!ReplaceSpawner(zdo))
                 return SpawnerAction.None;
@@ -525,7 +525,7 @@ namespace Server_CreatureRespawn
         // confirmed stuck and repaired, or nothing to do.
         private SpawnerAction CheckStuck(ZDO zdo, SpawnerInfo si, bool playersNear)
         {
-            if (!_s.RepairStuckSpawners.Value || CreatureExcluded(si) || !CouldSpawnNow(zdo, si))
+            if (!_settings.RepairStuckSpawners.Value || CreatureExcluded(si) || !CouldSpawnNow(zdo, si))
             {
                 _stuckPasses.Remove(zdo.m_uid);
                 return SpawnerAction.None;
@@ -692,16 +692,16 @@ namespace Server_CreatureRespawn
 
         private bool CreatureExcluded(SpawnerInfo si)
         {
-            return (_s.SkipBosses.Value && si.Boss) || _s.ExcludedCreatureSet.Contains(si.Creature) || _s.ExcludedCreatureSet.Contains(si.Name);
+            return (_settings.SkipBosses.Value && si.Boss) || _settings.ExcludedCreatureSet.Contains(si.Creature) || _settings.ExcludedCreatureSet.Contains(si.Name);
         }
 
         private string CreatureTag(SpawnerInfo si)
         {
             if (!si.OneShot)
                 return "respawns in vanilla, not touched";
-            if (_s.SkipBosses.Value && si.Boss)
+            if (_settings.SkipBosses.Value && si.Boss)
                 return "boss, skipped";
-            if (_s.ExcludedCreatureSet.Contains(si.Creature) || _s.ExcludedCreatureSet.Contains(si.Name))
+            if (_settings.ExcludedCreatureSet.Contains(si.Creature) || _settings.ExcludedCreatureSet.Contains(si.Name))
                 return "excluded";
             return null;
         }
@@ -763,7 +763,7 @@ namespace Server_CreatureRespawn
 
         private bool PlayersNear(Vector3 pos)
         {
-            float range = _s.PlayerSafeDistance.Value;
+            float range = _settings.PlayerSafeDistance.Value;
             float r2 = range * range;
 
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
