@@ -109,7 +109,7 @@ namespace Server_CreatureRespawn
             // One hour is 3600 seconds of 10,000,000 ticks each. The max with zero keeps the
             // result from going negative; 8760 hours is about 3.15e14 ticks, far below long's
             // limit.
-            return (long)(Math.Max(0.0, hours) * (3600.0 * 10000000.0));
+            return (long)(Math.Max(0.0, hours) * TimeSpan.TicksPerHour);
         }
 
         /// <summary>
