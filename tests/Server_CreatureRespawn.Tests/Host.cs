@@ -21,6 +21,7 @@ namespace Server_CreatureRespawn.Tests
     {
         public const int FirstPass = 31;
         public const int Interval = 120;
+        public static readonly Vector3 CryptPos = new Vector3(1200f, 35f, -500f);
         public static readonly int DeadSinceKey = "Server_CreatureRespawn_DeadSince".GetStableHashCode();
 
         public readonly string ConfigFile;

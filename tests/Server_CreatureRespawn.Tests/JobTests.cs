@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -11,8 +12,6 @@ namespace Server_CreatureRespawn.Tests
     // One test for each of the seven jobs, driven through the plugin as its host runs it.
     public class JobTests
     {
-        private static readonly Vector3 CryptPos = new Vector3(1200f, 35f, -500f);
-
         private static void MarkStoredValues(ZDO spawner)
         {
             spawner.Set(42, 7L);
@@ -25,7 +24,7 @@ namespace Server_CreatureRespawn.Tests
             Assert.False(Host.Exists(old));
             ZDO fresh = Assert.Single(Host.AllZdos());
             Assert.Equal(old.GetPrefab(), fresh.GetPrefab());
-            Assert.Equal(CryptPos, fresh.GetPosition());
+            Assert.Equal(Host.CryptPos, fresh.GetPosition());
             Assert.Equal(0.5f, fresh.GetRotation().y);
             return fresh;
         }
@@ -52,7 +51,7 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host())
             {
-                ZDO spawner = Host.DeadSpawner("Crypt3", CryptPos, 25);
+                ZDO spawner = Host.DeadSpawner("Crypt3", Host.CryptPos, 25);
                 var locations = ZoneSystem.instance.m_locationInstances;
                 ZNet.instance.m_isServer = false;
                 host.Load();
@@ -77,7 +76,7 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host())
             {
-                ZDO old = Host.DeadSpawner("Crypt3", CryptPos, 0);
+                ZDO old = Host.DeadSpawner("Crypt3", Host.CryptPos, 0);
                 MarkStoredValues(old);
                 host.Load();
                 host.Frames(Host.FirstPass);
@@ -86,7 +85,7 @@ namespace Server_CreatureRespawn.Tests
                 Assert.True(Host.Exists(old));
 
                 // A day passes.
-                old.Set(Host.DeadSinceKey, stamp - 25L * 36000000000L);
+                old.Set(Host.DeadSinceKey, stamp - TimeSpan.FromHours(25).Ticks);
                 host.Frames(Host.Interval);
 
                 ZDO fresh = ReplacementOf(old);
@@ -103,9 +102,9 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host())
             {
-                ZDO old = Host.Location("Crypt3", CryptPos);
+                ZDO old = Host.Location("Crypt3", Host.CryptPos);
                 MarkStoredValues(old);
-                ZNet.instance.m_peers.Add(new ZNetPeer { m_refPos = new Vector3(CryptPos.x + 10f, CryptPos.y, CryptPos.z) });
+                ZNet.instance.m_peers.Add(new ZNetPeer { m_refPos = new Vector3(Host.CryptPos.x + 10f, Host.CryptPos.y, Host.CryptPos.z) });
                 host.Load();
                 host.Frames(Host.FirstPass + Host.Interval);
                 Assert.True(Host.Exists(old));
@@ -124,8 +123,8 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host("[1 - General]\nWriteReferenceFile = true\n"))
             {
-                Host.DeadSpawner("Crypt3", CryptPos, 0);
-                Host.Zdo("Spawner_Draugr", new Vector3(CryptPos.x, 5000f, CryptPos.z));
+                Host.DeadSpawner("Crypt3", Host.CryptPos, 0);
+                Host.Zdo("Spawner_Draugr", new Vector3(Host.CryptPos.x, 5000f, Host.CryptPos.z));
                 Host.Location("StartTemple", new Vector3(0f, 30f, 0f));
                 host.Draugr.m_creaturePrefab.GetComponent<Character>().m_boss = true;
                 host.Load();
@@ -142,7 +141,7 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host("[2 - Creatures]\nLocationCooldowns = Crypt3=48\n"))
             {
-                ZDO spawner = Host.DeadSpawner("Crypt3", CryptPos, 25);
+                ZDO spawner = Host.DeadSpawner("Crypt3", Host.CryptPos, 25);
                 host.Load();
                 host.Frames(Host.FirstPass);
                 Assert.True(Host.Exists(spawner));
@@ -164,7 +163,7 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host())
             {
-                ZDO spawner = Host.DeadSpawner("Crypt3", CryptPos, 25);
+                ZDO spawner = Host.DeadSpawner("Crypt3", Host.CryptPos, 25);
                 ZNet.instance.m_peers = null;
                 host.Load();
                 host.Frames(Host.FirstPass);

@@ -6,8 +6,6 @@ namespace Server_CreatureRespawn.Tests
     // The rules the respawn and repair jobs rest on, one case per branch.
     public class RuleTests
     {
-        private static readonly Vector3 CryptPos = new Vector3(1200f, 35f, -500f);
-
         // Each case holds back the reset of a spawner whose creature died 25 hours ago.
         [Theory]
         [InlineData("player above, 100 m to the side", null)]
@@ -23,15 +21,15 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host(config))
             {
-                ZDO spawner = Host.DeadSpawner(gate == "StartTemple" ? "StartTemple" : "Crypt3", CryptPos, 25);
+                ZDO spawner = Host.DeadSpawner(gate == "StartTemple" ? "StartTemple" : "Crypt3", Host.CryptPos, 25);
                 if (gate == "player above, 100 m to the side")
-                    ZNet.instance.m_peers.Add(new ZNetPeer { m_refPos = new Vector3(CryptPos.x + 100f, 4000f, CryptPos.z) });
+                    ZNet.instance.m_peers.Add(new ZNetPeer { m_refPos = new Vector3(Host.CryptPos.x + 100f, 4000f, Host.CryptPos.z) });
                 if (gate == "workbench 10 m away")
-                    Host.Zdo("piece_workbench", new Vector3(CryptPos.x + 10f, CryptPos.y, CryptPos.z));
+                    Host.Zdo("piece_workbench", new Vector3(Host.CryptPos.x + 10f, Host.CryptPos.y, Host.CryptPos.z));
                 if (gate == "boss")
                     host.Draugr.m_creaturePrefab.GetComponent<Character>().m_boss = true;
                 if (gate == "same creature alive 30 m away")
-                    Host.Zdo("Draugr", new Vector3(CryptPos.x, CryptPos.y, CryptPos.z + 30f));
+                    Host.Zdo("Draugr", new Vector3(Host.CryptPos.x, Host.CryptPos.y, Host.CryptPos.z + 30f));
                 if (gate == "respawns by itself")
                     host.Draugr.m_respawnTimeMinuts = 20f;
                 host.Load();
@@ -46,7 +44,7 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host("[2 - Creatures]\nLocationCooldowns = Crypt3=48, TrollCave02\n"))
             {
-                ZDO crypt = Host.DeadSpawner("Crypt3", CryptPos, 25);
+                ZDO crypt = Host.DeadSpawner("Crypt3", Host.CryptPos, 25);
                 ZDO cave = Host.DeadSpawner("TrollCave02", new Vector3(-900f, 40f, 700f), 25);
                 host.Load();
                 host.Frames(Host.FirstPass);
@@ -65,9 +63,9 @@ namespace Server_CreatureRespawn.Tests
         {
             using (Host host = new Host())
             {
-                ZDO spawner = Host.Location("Crypt3", CryptPos);
+                ZDO spawner = Host.Location("Crypt3", Host.CryptPos);
                 host.Draugr.m_spawnAtDay = !nightOnly;
-                ZNet.instance.m_peers.Add(new ZNetPeer { m_refPos = CryptPos });
+                ZNet.instance.m_peers.Add(new ZNetPeer { m_refPos = Host.CryptPos });
                 host.Load();
                 host.Frames(Host.FirstPass + Host.Interval * (passesWithPlayer - 1));
                 ZNet.instance.m_peers.Clear();
